@@ -93,6 +93,52 @@ namespace Garlavex
     }
 
     /// <summary>
+    /// A saved, recent or maintenance device as the server lists it. LastSeen is in Unix seconds.
+    /// </summary>
+    internal sealed class Contact
+    {
+        public string ID { get; set; }
+        public string Name { get; set; }
+        public long LastSeen { get; set; }
+        public bool Online { get; set; }
+        public bool Maintenance { get; set; }
+    }
+
+    /// <summary>
+    /// One changed area of the host's frame: a base64 JPEG whose top-left corner is at X, Y.
+    /// </summary>
+    internal sealed class ScreenTile
+    {
+        public int X { get; set; }
+        public int Y { get; set; }
+        public string Data { get; set; }
+    }
+
+    /// <summary>
+    /// The tiles of one capture. Frame is the whole captured image, kept for TileCapture.Delivered
+    /// and never serialized.
+    /// </summary>
+    internal sealed class FrameBatch
+    {
+        internal int Width, Height;
+        internal ScreenTile[] Tiles;
+        internal System.Drawing.Bitmap Frame;
+    }
+
+    /// <summary>
+    /// One message over the direct route: either screen tiles (a part of a frame) or inputs.
+    /// </summary>
+    internal sealed class DirectPacket
+    {
+        public int Width { get; set; }
+        public int Height { get; set; }
+        public ScreenTile[] Tiles { get; set; }
+        public InputEvent[] Inputs { get; set; }
+        public int FramePart { get; set; }
+        public bool MoreTiles { get; set; }
+    }
+
+    /// <summary>
     /// Derives from HttpRequestException, so handlers for that type also catch an HTTP 413 reply.
     /// </summary>
     internal sealed class RequestTooLargeException : HttpRequestException

@@ -30,7 +30,7 @@ namespace Garlavex {
  /// </summary>
  private readonly Timer timer=new Timer{Interval=300},pointerTimer=new Timer{Interval=25};
  private readonly List<InputEvent> events=new List<InputEvent>();
- private readonly TileCapture tileCapture=new TileCapture();
+ private TileCapture tileCapture=new TileCapture();
  private readonly ImagePressure relayImagePressure=new ImagePressure();
  private readonly List<ScreenTile> pendingScreenTiles=new List<ScreenTile>();
  private readonly List<Contact> recent=new List<Contact>();
@@ -42,7 +42,6 @@ namespace Garlavex {
  private readonly Label homeEmpty=new Label{Dock=DockStyle.Top,AutoSize=true,ForeColor=Color.FromArgb(83,99,116)};
  private string accountDisplay="",navigationTarget,token,statusText,canonicalStatus,directReport="",directFailure="";
  private string defaultControlGateway,defaultControlGatewayKey;
- private Session current;
  private Contact pairingContact,savedContact,identityContact;
  private Contact[] accountContacts=new Contact[0],authorizedContacts=new Contact[0];
  private int messageFailures,imageFailures,imageWaitCount;
@@ -51,7 +50,6 @@ namespace Garlavex {
  private readonly Button pasteFile=ButtonFor("Panodan dosya"),saveFile=ButtonFor("Dosyayı kaydet"),cancelFile=ButtonFor("Dosyayı iptal et");
  private readonly TableLayoutPanel toolbar;
  private readonly FlowLayoutPanel identityRow;
- private readonly ToolStrip versionBar;
  private readonly Panel remoteFields;
  private long stagedOffset=-1;
  private int stagedLength,stagedUploadedAttempt,stagedUploadFailures;
@@ -60,7 +58,6 @@ namespace Garlavex {
  private byte stagedFrameOffset,stagedFrameCount;
  private readonly Button maintenanceButton=ButtonFor("Bakım parolası belirle"),maintenanceManage=ButtonFor("Bakım izinleri");
  private readonly Dictionary<long,MaintenanceCredential> maintenance=new Dictionary<long,MaintenanceCredential>();
-  private RSACryptoServiceProvider maintenanceRSA;
   private MaintenanceCredential activeMaintenance,hostActiveMaintenance;
   private string maintenanceStatus,maintenanceFailure,promptedMaintenanceCall,oneTimeComputerType;
  private readonly Version installedVersion=Assembly.GetExecutingAssembly().GetName().Version;
@@ -75,8 +72,6 @@ namespace Garlavex {
  private NotifyIcon trayIcon;
  private ContextMenuStrip trayMenu;
  private ToolStripMenuItem autoMinimize;
- private SupportForm trayNotice;
- private int? dismissedCompanionCall;
  internal SupportForm(RelayApi api, SupportForm primary=null, Reply opened=null, string session=null){
   // The session token is taken only by extra windows, which are the only ones given an opened
   // reply with a slot.
@@ -110,7 +105,7 @@ namespace Garlavex {
    allow.Click+=delegate{QueueAction("acceptView");};full.Click+=delegate{QueueAction("acceptFull");};
   control.Click+=delegate{QueueAction(current.State=="control"?"revoke":"grant");};stop.Click+=delegate{QueueAction("close");};
      imageScale.Click+=delegate{actualPixels=!actualPixels;LayoutViewerImage();Render(null);screen.Focus();};
-    newConnection.Click+=async delegate{await OpenAdditionalConnection();};
+    newConnection.Click+=NewConnectionClicked;
     // A left press counts only inside the drawn image area and only while input may be sent.
     // Capture lets the release arrive outside the control, and the whole gesture is queued on
     // release from the start and end points.
@@ -126,7 +121,7 @@ namespace Garlavex {
   // Ctrl, Shift and Alt pressed alone are not sent, because they travel as flags on the next key.
   // While input is allowed every key is also suppressed locally.
   screen.KeyDown+=delegate(object s,KeyEventArgs e){if(!CanSendInput())return;if(e.KeyCode!=Keys.ControlKey&&e.KeyCode!=Keys.ShiftKey&&e.KeyCode!=Keys.Menu)Enqueue(new InputEvent{Kind="key",Key=e.KeyValue,Ctrl=e.Control,Alt=e.Alt,Shift=e.Shift});e.Handled=e.SuppressKeyPress=true;};
-  timer.Tick+=async delegate{await Poll();};
+  timer.Tick+=TimerTick;
   Shown+=async delegate{await Initialize();};
   if(slot==null)Microsoft.Win32.SystemEvents.SessionSwitch+=SessionSwitched;
   // A user close on the primary window never exits the app; it is cancelled unless the tray

@@ -132,21 +132,7 @@ namespace Garlavex
             {
                 try
                 {
-                    // No role sends a join request. A member leaves. Any other role opens
-                    // subscriptions, with admin rights only for "admin".
-                    if (team == null || string.IsNullOrEmpty(team.Role))
-                        await AccountContacts("teamRequest", null, null);
-                    else if (team.Role == "member")
-                        await AccountContacts("teamLeave", null, null);
-                    else
-                    {
-                        using (var subscriptions = new TeamSubscriptions(
-                            new Team(api.Http, api.TrimmedBase, api.Session, team.Role == "admin", team.Members)))
-                        {
-                            if (subscriptions.ShowDialog(this) == DialogResult.OK) ShowContacts();
-                        }
-                    }
-                    RefreshTeam();
+                    await ManageTeam();
                 }
                 catch (Exception ex) { SetAccountNotice(ex.Message, true); }
             };
@@ -406,40 +392,6 @@ namespace Garlavex
             }
         }
 
-        async System.Threading.Tasks.Task RenameSaved()
-        {
-            var contact = SelectedContact();
-            if (contact == null || current == null || InCall || pending != null) return;
-            UpdateContactSelection();
-            string name;
-            using (var input = new InputDialog("Cihaz adı", "Kaydedilmiş cihaz için ad", contact.Name))
-            {
-                if (input.ShowDialog(this) != DialogResult.OK) return;
-                name = input.Value.Trim();
-            }
-            // State is checked again because a call or a new pending command may have started
-            // while the dialog was open.
-            if (current == null || InCall || pending != null) return;
-            bool local = slot == null;
-            await AccountContacts(local ? "save" : "save", contact.ID, name);
-            await RefreshContacts();
-            UpdateContactSelection();
-        }
-
-        async System.Threading.Tasks.Task DeleteSaved()
-        {
-            var contact = SelectedContact();
-            if (contact == null || current == null || InCall || pending != null) return;
-            // InCall and pending are checked again after the message box for the same reason.
-            if (MessageBox.Show(this, "Seçili cihaz listeden silinsin mi?", "BuyaDesk",
-                MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes || InCall || pending != null)
-                return;
-            bool local = slot == null;
-            await AccountContacts(local ? "delete" : "delete", contact.ID, "");
-            await RefreshContacts();
-            UpdateContactSelection();
-        }
-
         void SignIn()
         {
             if (current == null || InCall || pending != null || !string.IsNullOrEmpty(accountDisplay)) return;
@@ -661,39 +613,6 @@ namespace Garlavex
             if (string.IsNullOrEmpty(accountDisplay)) return;
             await AccountContacts(slot == null ? "list" : "list", null, null);
             ShowContacts();
-        }
-
-        async System.Threading.Tasks.Task AccountContacts(string action, string id, string alias,
-            string username = null, string displayName = null, string newPassword = null)
-        {
-            var body = new Dictionary<string, object> { { "session", api.Session }, { "action", action } };
-            if (!string.IsNullOrEmpty(id)) body["id"] = id;
-            // Alias is sent whenever it is non-null, even when empty. Delete relies on this by
-            // passing "". The other fields are left out when empty.
-            if (alias != null) body["alias"] = alias;
-            if (!string.IsNullOrEmpty(username)) body["username"] = username;
-            if (!string.IsNullOrEmpty(displayName)) body["displayName"] = displayName;
-            if (!string.IsNullOrEmpty(newPassword)) body["newPassword"] = newPassword;
-            var content = new StringContent(new JavaScriptSerializer().Serialize(body), Encoding.UTF8, "application/json");
-            // With a slot, the call goes through the slot's poll client, so api must be a
-            // RelayApi.SlotHttp here.
-            var http = slot == null ? api.Http : ((RelayApi.SlotHttp)api).Poll;
-            var result = await api.Call(http, "POST", "/account-contacts", content);
-            // Success is a literal prefix test on the raw response text. Whitespace before the
-            // brace, or another key ahead of "ok", counts as failure and throws.
-            if (!result.StartsWith("{\"ok\":true"))
-                throw new InvalidOperationException("Kayıtlı cihaz listesi kullanılamıyor.");
-            // Only "list" replaces the local arrays. Both are assigned after parsing, so a parse
-            // failure keeps the previous lists, and a missing key yields an empty list.
-            if (action != "list") return;
-            var recorded = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(result);
-            object value;
-            var nextContacts = recorded != null && recorded.TryGetValue("contacts", out value)
-                ? ParseContacts(value) : new Contact[0];
-            var nextAccess = recorded != null && recorded.TryGetValue("maintenanceContacts", out value)
-                ? ParseContacts(value) : new Contact[0];
-            accountContacts = nextContacts;
-            authorizedContacts = nextAccess;
         }
     }
 }

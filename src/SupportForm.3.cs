@@ -227,44 +227,6 @@ namespace Garlavex {
             // of Size 2048 gives 25%.
             return "Dosya aktarılıyor · " + (transfer.Size == 0 ? "100" : (transfer.Offset * 100 / transfer.Size).ToString()) + "%";
         }
-        async Task ManageTeam() {
-            DesktopTeamInfo snapshot = team;
-            // With no capacity and no members there is nothing to manage. An open, unaccepted
-            // invite is accepted instead.
-            if (snapshot == null || (snapshot.Capacity <= 0 && (snapshot.Members == null || snapshot.Members.Length == 0))) {
-                if (snapshot != null && !String.IsNullOrEmpty(snapshot.Owner) && !snapshot.Accepted) TeamResponse(true);
-                return;
-            }
-            List<DesktopTeamMember> members = snapshot.Members == null ? new List<DesktopTeamMember>() : new List<DesktopTeamMember>(snapshot.Members);
-            using (TeamDialog dialog = new TeamDialog(members.ToArray(), snapshot.Capacity)) {
-                if (dialog.ShowDialog(this) != DialogResult.OK || token == null || snapshot.Capacity <= 0) return;
-                string pendingCallID = current == null ? null : current.CallID;
-                TeamShow(true);
-                try {
-                    DesktopTeamResult result = await api.InviteTeamAsync(token, dialog.Account, dialog.Password, dialog.Username);
-                    // An empty token after the await means the user signed out, so the result is
-                    // discarded.
-                    if (String.IsNullOrEmpty(token)) return;
-                    // If a call started or a command became pending during the request, this
-                    // throws so the user is told.
-                    if (current != null && current.CallID == pendingCallID && (InCall || pending != null))
-                        throw new InvalidOperationException("Another button press or support call started while the team request was in flight.");
-                    ApplyTeamInfo(result.Team);
-                    MessageBox.Show(this, result.Action == "granted" ? "Alt kullanıcı rolü teslim edildi." : (result.Action == "declined" ? "Daveti reddeden hesabın rolü bırakıldı; slot sizin ekibinizde yeniden denemeye açıldı." : "Alt kullanıcı daveti gönderildi."), ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
-                } catch (ApiException ex) {
-                    // A 409 reply that carries "accepted" means the state changed elsewhere. Its
-                    // capacity and members fields are loaded in place of the old view.
-                    bool acceptedState = ex.StatusCode == 409 && ex.ResponseFields.ContainsKey("accepted");
-                    MessageBox.Show(this, acceptedState ? "Bu kullanıcı için durum değişti; ekrana güncel durum yüklendi." : ex.Message, ProductName, MessageBoxButtons.OK, acceptedState ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
-                    if (acceptedState) {
-                        ApplyTeamInfo(new DesktopTeamInfo { Capacity = Int32.Parse(ex.ResponseFields["capacity"]), Members = JsonTeam(ex.ResponseFields["members"]) });
-                    }
-                } catch (Exception ex) when (!(ex is OutOfMemoryException || ex is StackOverflowException || ex is AccessViolationException || ex is ThreadAbortException)) {
-                    MessageBox.Show(this, "Alt kullanıcı daveti tamamlanamadı: " + ex.Message, ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning); }
-                finally { if (String.Equals(teamProgressToken, token, StringComparison.Ordinal)) TeamShow(false); }
-            }
-        }
-
         // MARK: Remote maintenance
         string MaintenancePath { get { return Path.Combine(DataPath, "maintenance.dat"); } }
         void InitializeMaintenance() {
@@ -298,18 +260,6 @@ namespace Garlavex {
             // The format is base64(modulus) + "." + base64(exponent), which SealMaintenance splits
             // apart.
             return Convert.ToBase64String(p.Modulus) + "." + Convert.ToBase64String(p.Exponent);
-        }
-        async Task EditMaintenance() {
-            if (Desktop.IsRemoteInput || pauseRemoteInput || token == null || current == null || current.MaintenanceAccountID == 0) return;
-            bool hadPassword = maintenance.ContainsKey(current.MaintenanceAccountID);
-            MaintenanceCredential prior; maintenance.TryGetValue(current.MaintenanceAccountID, out prior);
-            pauseRemoteInput = true;
-            try {
-                using (MaintenancePasswordDialog dialog = new MaintenancePasswordDialog(hadPassword ? "Bakım parolasını değiştir" : "Bakım parolası belirle", null)) {
-                    if (dialog.ShowDialog(this) != DialogResult.OK || token == null) return;
-                    await MaintenanceAPI(() => api.UpdateMaintenanceAsync(token, dialog.Password), "Bakım izni güvenli şekilde eşlendi.", prior);
-                }
-            } finally { pauseRemoteInput = false; }
         }
         void PublishMaintenance(string message, string call = null, long accountId = 0, MaintenanceCredential prior = null) {
             // The previous credential travels with the publish command.
@@ -412,13 +362,6 @@ namespace Garlavex {
         /// after 30 seconds.
         /// </summary>
         static HttpClient UpdateClient() { HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseDefaultCredentials = false }); client.Timeout = TimeSpan.FromSeconds(30); return client; }
-        async Task CheckForUpdate() {
-            if (updating) return;
-            UpdateInfo info;
-            // Update check failures are silent; the button simply stays hidden.
-            try { info = await UpdateService.CheckAsync(installedVersion); } catch (Exception) { return; }
-            if (info != null) { availableUpdate = info; SetUpdateStatus("Sürüm " + info.Version.ToString(3) + " hazır."); RenderUpdate(); }
-        }
         bool CanInstallUpdate() { return !InCall && pending == null && !openingConnection && !additionalWindows.Exists(window => window.InCall || window.pending != null); }
         void RenderUpdate() {
             updateButton.Visible = availableUpdate != null;
@@ -427,48 +370,6 @@ namespace Garlavex {
             showUpdateFile.Enabled = !InCall && pending == null && !updating;
         }
         void SetUpdateStatus(string message) { updateStatus.Text = message; tooltip.SetToolTip(updateStatus, message); }
-        async Task InstallUpdate() {
-            if (availableUpdate == null || !CanInstallUpdate()) return;
-            updating = true; bool verified = false; string readyMessage = "Güncelleme dosyası doğrulandı.";
-            try {
-                // A file verified earlier is reused only when it matches the version now offered.
-                if (verifiedUpdatePath != null && verifiedUpdateVersion == availableUpdate.Version) {
-                    verified = true;
-                } else {
-                    SetUpdateStatus("İmzalı dosya indiriliyor…"); verifiedUpdatePath = null; readyMessage = "Son imzalı sürüm zaten yüklü. Doğrulanan dosya açıldı.";
-                    verifiedUpdatePath = await Task.Run(() => UpdateService.DownloadVerified(availableUpdate));
-                    verifiedUpdateVersion = availableUpdate.Version;
-                    // After download the feed is checked again, and the file is rejected if the
-                    // asset URL or hash changed meanwhile.
-                    UpdateInfo currentUpdate = await UpdateService.CheckAsync(installedVersion);
-                    if (currentUpdate == null || currentUpdate.Asset.Url != availableUpdate.Asset.Url || currentUpdate.Asset.Sha256 != availableUpdate.Asset.Sha256)
-                        throw new Exception("Yeni bir güncelleme geldi. Bu dosya kurulmadı; yeniden kontrol edin.");
-                    verified = true;
-                }
-                // A further check runs just before install, including when a file verified earlier
-                // is reused.
-                UpdateInfo latest = await UpdateService.CheckAsync(installedVersion);
-                if (latest == null || latest.Version != verifiedUpdateVersion || latest.Asset.Url != availableUpdate.Asset.Url || latest.Asset.Sha256 != availableUpdate.Asset.Sha256)
-                    throw new Exception("Daha yeni bir güncelleme var. Bu dosya kurulmadı; yeniden kontrol edin.");
-                // A non-null log means the installer did not take over. The verified file is kept
-                // and its path is shown.
-                string log = await Task.Run(() => UpdateService.Install(verifiedUpdatePath, Process.GetCurrentProcess().Id, installedVersion));
-                if (log != null) {
-                    SetUpdateStatus(readyMessage);
-                    MessageBox.Show(this, "Doğrulanan güncelleme dosyası hazır:\r\n" + verifiedUpdatePath + "\r\n\r\nDosya o konumda saklandı; ayrıca Dosya Gezgini’nde seçebilirsiniz.\r\n\r\nKurulum ayrıntısı:\r\n" + log, ProductName + " Güncelleme", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    RenderUpdate();
-                    return;
-                }
-                // The windows are closed so the installer can replace the running program.
-                foreach (PersistentWindow window in persistentWindows.ToArray()) window.Close();
-                if (IsFormOpen(this)) Close();
-            } catch (Exception ex) {
-                // Any failure drops the verified file so the next attempt downloads again.
-                verifiedUpdatePath = null; verifiedUpdateVersion = null;
-                SetUpdateStatus(ex.Message);
-                MessageBox.Show(this, ex.Message + (verified ? "" : "\r\n\r\nYerel destek erişiminiz devam ediyor; indirme yeniden denenebilir."), ProductName + " Güncelleme", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            } finally { updating = false; RenderUpdate(); }
-        }
         internal static void MarkInternetDownload(string path) {
             // This writes the Zone.Identifier alternate stream with ZoneId=3, the Internet zone,
             // so Windows treats the file as downloaded. Share mode 0 blocks other access while it

@@ -109,9 +109,9 @@ sealed partial class SupportForm : Form {
                 // ID check drops the action if the call ended or changed in between.
                 BeginInvoke((Action)delegate {
                     if (current == null || current.CallID != expectedCall) return;
-                    if (button == maintenanceButton) ToggleMaintenance();
-                    else if (button == pasteFile) OpenPendingTransfer();
-                    else SaveOfferedFile();
+                    if (button == maintenanceButton) OnEditMaintenance();
+                    else if (button == pasteFile) ShareClipboardFile();
+                    else ConfirmDownload();
                 });
                 return true;
             }
@@ -230,7 +230,7 @@ sealed partial class SupportForm : Form {
     }
     async void NewConnectionClicked(object s, EventArgs e) {
         // The primary window owns the account and plan state.
-        await (primaryWindow ?? this).OpenConnectionWindow();
+        await (primaryWindow ?? this).OpenConnectionAsync();
     }
 	void ScreenMouseDown(object s, MouseEventArgs e) { screen.Focus(); pendingPointer = null; if (e.Button==MouseButtons.Left && CanSendInput() && screen.ImageArea.Contains(e.Location)) { leftPress=e.Location; screen.Capture=true; } if (e.Button==MouseButtons.Right) QueueMouse(e, "right"); }
 	void ScreenMouseUp(object s, MouseEventArgs e) { if (e.Button!=MouseButtons.Left || !leftPress.HasValue) return; Point start=leftPress.Value; leftPress=null; screen.Capture=false; QueueLeftGesture(start, e.Location); }
@@ -259,7 +259,7 @@ sealed partial class SupportForm : Form {
             return;
         }
         if (Incoming && pending == null) { flash = !flash; full.BackColor = flash ? Color.Gold : SystemColors.Control; }
-        UpdateDesktopCompanion(); await Poll(); await RefreshContacts(); if (slot == null) await CheckForUpdate();
+        UpdateDesktopCompanion(); await Poll(); await PollContacts(); if (slot == null) await CheckForUpdatesAsync();
     }
     async void StartPolling(object s, EventArgs e) {
         timer.Start();

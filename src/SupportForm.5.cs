@@ -27,7 +27,7 @@ namespace Garlavex {
             if (busy || closing || locked || pending == null && DateTime.UtcNow < nextPoll) return;
             busy = true;
             int operationGeneration = generation;
-            ControlAction action = pending;
+            Command action = pending;
             string callId = InCall ? current.CallID : "";
             try {
                 if (token == null) {
@@ -162,7 +162,7 @@ namespace Garlavex {
                 }
                 if (operationGeneration != generation || closing) return;
                 if (reply.State == "maintenanceCheck" && reply.IsHost) {
-                    bool verified = await VerifyMaintenance(reply);
+                    bool verified = await VerifyMaintenanceAsync(reply);
                     if (operationGeneration != generation || closing) return;
                     reply = await api.Call(new { action = "maintenanceVerify",
                         account = current.ID, token = token, callId = reply.CallID,
@@ -200,7 +200,8 @@ namespace Garlavex {
                     string address = emailStart
                         ? reply.EmailAddress : action.EmailAddress;
                     // Queued on the UI message loop instead of shown inside the poll.
-                    BeginInvoke(new Action(() => ShowEmailPrompt(action, reply, address)));
+                    BeginInvoke(new Action(() => PromptEmailCode(reply.EmailChallenge, address, action,
+                        operationGeneration, emailStart ? null : "E-posta kodu eşleşmedi.")));
                     return;
                 }
                 if (action != null && action.Action == "rememberedLogin"

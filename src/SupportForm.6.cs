@@ -16,7 +16,7 @@ namespace Garlavex {
             await ManageTeam();
         }
         private async void OnPoll() {
-            await Poll();
+            await PollContacts();
         }
         private async void OnEditMaintenance() {
             await EditMaintenance();
@@ -60,7 +60,7 @@ namespace Garlavex {
             bool authorized = activeList == this.authorized;
             string identity = accountDisplay;
             using (InputDialog dialog = new InputDialog(
-                "Cihaza isim ver", "Cihaz adı", contact.Name, false)) {
+                "Cihaza isim ver", "Cihaz adı", contact.Name, false, 80)) {
                 // Apply the rename only if the same account is still signed in and no call started
                 // while the dialog was open.
                 if (dialog.ShowDialog(this) != DialogResult.OK ||
@@ -163,7 +163,7 @@ namespace Garlavex {
                 editingMaintenance = false;
             }
         }
-        private async Task Poll() {
+        private async Task PollContacts() {
             if (InCall || refreshing || current == null ||
                 String.IsNullOrEmpty(accountDisplay) || DateTime.UtcNow < refreshAfter) return;
             // The next-poll time is set before the request, so a failed poll also waits 6 seconds.
@@ -172,8 +172,8 @@ namespace Garlavex {
             try { await AccountContacts("contacts", null, null, null, null, null); }
             finally { refreshing = false; }
         }
-        private async Task AccountContacts(String action, String id, String alias, String username,
-            String displayName, String newPassword) {
+        private async Task AccountContacts(String action, String id, String alias, String username = null,
+            String displayName = null, String newPassword = null) {
             if (current == null || token == null) return;
             string identity = accountDisplay;
             string generation = token;

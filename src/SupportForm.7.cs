@@ -101,7 +101,7 @@ namespace Garlavex {
             openingConnection = true; RefreshConnectionButtons();
             Reply reply = null;
             try {
-                reply = await api.Call(new { op = "openSlot", call = callSnapshot, token = tokenSnapshot });
+                reply = await api.Call(new { action = "openSlot", call = callSnapshot, token = tokenSnapshot });
                 // This message is shown as is by the catch below; other failures get the generic
                 // text.
                 if (string.IsNullOrEmpty(reply.Slot)) throw new InvalidOperationException("Yeni bağlantı için Linux sunucusunu güncelleyin.");
