@@ -1,0 +1,77 @@
+// Test helpers: SupportForms built as Program.Main builds them, against a relay stand-in, with the
+// message loop pumped while waiting, and reflection to reach the form's private members.
+using System;
+using System.Net.Http;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Garlavex.Relay;
+
+namespace Garlavex.Tests
+{
+    static class Harness
+    {
+        const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+        internal static string Url(RelayServer relay) { return "http://127.0.0.1:" + relay.Port; }
+
+        internal static SupportForm Open(RelayServer relay)
+        {
+            DirectRuntime.Register();
+            var form = new SupportForm(new RelayApi(new[] { "--local", Url(relay) }));
+            form.Show();
+            return form;
+        }
+
+        internal static SupportForm Registered(RelayServer relay)
+        {
+            SupportForm form = Open(relay);
+            Assert(Until(() => Get<TextBox>(form, "ownID").Text.Length == 9), "the form did not register");
+            return form;
+        }
+
+        internal static void Exit(SupportForm form) { Call(form, "ExitApplication"); Application.DoEvents(); }
+
+        /// <summary>
+        /// Pumps the message loop until the condition holds or the time is up.
+        /// </summary>
+        internal static bool Until(Func<bool> condition, int seconds = 20)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < end)
+            {
+                Application.DoEvents();
+                if (condition()) return true;
+                Thread.Sleep(10);
+            }
+            return condition();
+        }
+
+        internal static void Assert(bool condition, string message) { if (!condition) throw new NUnit.Framework.AssertionException(message); }
+
+        internal static T Get<T>(object target, string name)
+        {
+            Type type = target as Type ?? target.GetType(); object instance = target is Type ? null : target;
+            FieldInfo field = type.GetField(name, Members);
+            return (T)(field != null ? field.GetValue(instance) : type.GetProperty(name, Members).GetValue(instance));
+        }
+
+        internal static void Set(object target, string name, object value) { target.GetType().GetField(name, Members).SetValue(target, value); }
+
+        internal static object Call(object target, string name, params object[] args)
+        {
+            Type type = target as Type ?? target.GetType(); object instance = target is Type ? null : target;
+            try { return type.GetMethod(name, Members).Invoke(instance, args); }
+            catch (TargetInvocationException error) { throw error.InnerException; }
+        }
+
+        /// <summary>
+        /// A stand-in-only request of the relay, as a test's own call.
+        /// </summary>
+        internal static string StandIn(RelayServer relay, string pathAndQuery)
+        {
+            using (var client = new HttpClient())
+                return client.PostAsync(Url(relay) + pathAndQuery, new StringContent("")).Result.Content.ReadAsStringAsync().Result;
+        }
+    }
+}

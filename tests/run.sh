@@ -1,0 +1,13 @@
+#!/usr/bin/env bash
+# Builds the app, the relay stand-in and the tests, then runs the tests under mono. Needs an X
+# display: run it as the README says, under xvfb-run.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+dotnet build -nologo -v q tests/BuyaDesk.Tests/BuyaDesk.Tests.csproj
+runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/nunit.consolerunner/3.16.3" -name nunit3-console.exe | head -n 1)
+status=0
+MONO_IOMAP=all mono "$runner" --noheader --inprocess --result=TestResult.xml tests/BuyaDesk.Tests/bin/Debug/net48/BuyaDesk.Tests.dll "$@" || status=$?
+# The plain closing line, read from the runner's own result file.
+run=$(grep -o '<test-run [^>]*>' TestResult.xml)
+echo "$(sed -E 's/.* passed="([0-9]+)".*/\1/' <<<"$run") passed, $(sed -E 's/.* failed="([0-9]+)".*/\1/' <<<"$run") failed"
+exit $status
