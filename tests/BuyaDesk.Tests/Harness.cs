@@ -1,7 +1,9 @@
 // Test helpers: SupportForms built as Program.Main builds them, against a relay stand-in, with the
 // message loop pumped while waiting, and reflection to reach the form's private members.
 using System;
+using System.IO;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -73,5 +75,30 @@ namespace Garlavex.Tests
             using (var client = new HttpClient())
                 return client.PostAsync(Url(relay) + pathAndQuery, new StringContent("")).Result.Content.ReadAsStringAsync().Result;
         }
+    }
+
+    /// <summary>
+    /// Standard error of this process (where the user32 stand-in records each injected input)
+    /// goes to a file while this lives.
+    /// </summary>
+    sealed class StandardError : IDisposable
+    {
+        [DllImport("libc")] static extern int dup(int fd);
+        [DllImport("libc")] static extern int dup2(int fd, int target);
+        [DllImport("libc")] static extern int open(string path, int flags, int mode);
+        [DllImport("libc")] static extern int close(int fd);
+        readonly string path = Path.GetTempFileName();
+        readonly int saved;
+
+        internal StandardError()
+        {
+            saved = dup(2);
+            int file = open(path, 0x241, 420); // O_WRONLY | O_CREAT | O_TRUNC, 0644
+            dup2(file, 2); close(file);
+        }
+
+        internal string Text { get { return File.ReadAllText(path); } }
+
+        public void Dispose() { dup2(saved, 2); close(saved); File.Delete(path); }
     }
 }
