@@ -2,6 +2,7 @@
 // message loop pumped while waiting, and reflection to reach the form's private members.
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Reflection;
@@ -65,6 +66,37 @@ namespace Garlavex.Tests
             Type type = target as Type ?? target.GetType(); object instance = target is Type ? null : target;
             try { return type.GetMethod(name, Members).Invoke(instance, args); }
             catch (TargetInvocationException error) { throw error.InnerException; }
+        }
+
+        /// <summary>
+        /// Answers the next modal dialog titled so, once it is open: act fills it in and closes it.
+        /// </summary>
+        internal static void Answer(string title, Action<Form> act)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += delegate
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == title && form.Visible);
+                if (dialog == null) return;
+                timer.Dispose();
+                act(dialog);
+            };
+            timer.Start();
+        }
+
+        internal static void Press(Control parent, string text)
+        {
+            Control[] all = Descendants(parent).Where(control => control.Text == text).ToArray();
+            ((Button)all.Single()).PerformClick();
+        }
+
+        internal static System.Collections.Generic.IEnumerable<Control> Descendants(Control parent)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                yield return child;
+                foreach (Control inner in Descendants(child)) yield return inner;
+            }
         }
 
         /// <summary>
