@@ -6,8 +6,11 @@ cd "$(dirname "$0")/.."
 dotnet build -nologo -v q tests/BuyaDesk.Tests/BuyaDesk.Tests.csproj
 runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/nunit.consolerunner/3.16.3" -name nunit3-console.exe | head -n 1)
 status=0
+# The app's own files (recent list, remembered login, keys) go to a fresh folder for each run.
+export XDG_DATA_HOME=$(mktemp -d)
 MONO_IOMAP=all mono "$runner" --noheader --inprocess --result=TestResult.xml tests/BuyaDesk.Tests/bin/Debug/net48/BuyaDesk.Tests.dll "$@" || status=$?
 # The plain closing line, read from the runner's own result file.
 run=$(grep -o '<test-run [^>]*>' TestResult.xml)
 echo "$(sed -E 's/.* passed="([0-9]+)".*/\1/' <<<"$run") passed, $(sed -E 's/.* failed="([0-9]+)".*/\1/' <<<"$run") failed"
+rm -rf "$XDG_DATA_HOME"
 exit $status

@@ -18,17 +18,23 @@ namespace Garlavex.Tests
 
         internal static string Url(RelayServer relay) { return "http://127.0.0.1:" + relay.Port; }
 
-        internal static SupportForm Open(RelayServer relay)
+        /// <summary>
+        /// With network set, the RelayApi still talks to the stand-in but the form acts as it does
+        /// against the real relay: the local-test mode is off (remembered login, saved files).
+        /// </summary>
+        internal static SupportForm Open(RelayServer relay, bool network = false)
         {
             DirectRuntime.Register();
-            var form = new SupportForm(new RelayApi(new[] { "--local", Url(relay) }));
+            var api = new RelayApi(new[] { "--local", Url(relay) });
+            if (network) typeof(RelayApi).GetProperty("IsLocal", Members).SetValue(api, false);
+            var form = new SupportForm(api);
             form.Show();
             return form;
         }
 
-        internal static SupportForm Registered(RelayServer relay)
+        internal static SupportForm Registered(RelayServer relay, bool network = false)
         {
-            SupportForm form = Open(relay);
+            SupportForm form = Open(relay, network);
             Assert(Until(() => Get<TextBox>(form, "ownID").Text.Length == 9), "the form did not register");
             return form;
         }
