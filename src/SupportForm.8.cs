@@ -68,7 +68,9 @@ sealed partial class SupportForm : Form {
         control.Text = InCall && current.State == "control" ? "Kontrolü kapat" : "Kontrolü aç";
         stop.Visible = InCall; stop.Enabled = !locked && (pending == null || pending.Action != "close");
         imageScale.Visible = callScreen && !current.IsHost; imageScale.Text = actualPixels ? "Sığdır" : "1:1";
-        if (locked) foreach (Control button in new Control[] { login, signup, signout, teamButton, rename, deleteSaved, connectSaved, maintenanceButton, maintenanceManage, pasteFile, saveFile, cancelFile }) button.Enabled = false;
+        teamButton.Enabled = ready;
+        // The other buttons are enabled by their own parts of Render; a lock holds them all.
+        if (locked) foreach (Control button in new Control[] { login, signup, signout, rename, deleteSaved, connectSaved, maintenanceButton, maintenanceManage, pasteFile, saveFile, cancelFile }) button.Enabled = false;
     }
 
     /// <summary>

@@ -433,8 +433,8 @@ namespace Garlavex.Relay
             var contacts = owner.Contacts.Select(entry => Contact(entry.Key, entry.Value.Alias, entry.Value.LastSeen, false)).ToArray();
             var authorized = byId.Values.Where(device => device.Approvals.Contains(owner.Id) && !string.IsNullOrEmpty(device.MaintenanceKey) && !owner.HiddenAuthorized.Contains(device.Id))
                 .Select(device => { string name; owner.AuthorizedNames.TryGetValue(device.Id, out name); return Contact(device.Id, name, 0, true); }).ToArray();
-            var team = new Dictionary<string, object> { { "Plan", Plan(account) } };
-            if (account.Owner != null) { team["Owner"] = account.Owner; team["Accepted"] = account.Accepted; }
+            var team = new Dictionary<string, object>();
+            if (account.Owner != null) { team["Owner"] = account.Owner; team["Accepted"] = account.Accepted; team["Plan"] = Plan(account); }
             else
             {
                 int capacity; Capacity.TryGetValue(account.Plan ?? "", out capacity); team["Capacity"] = capacity;

@@ -77,12 +77,12 @@ namespace Garlavex.Tests
         /// <summary>
         /// Answers the next modal dialog titled so, once it is open: act fills it in and closes it.
         /// </summary>
-        internal static void Answer(string title, Action<Form> act)
+        internal static void Answer(string title, Action<Form> act, Func<Form, bool> match = null)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += delegate
             {
-                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == title && form.Visible);
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == title && form.Visible && (match == null || match(form)));
                 if (dialog == null) return;
                 timer.Dispose();
                 act(dialog);
