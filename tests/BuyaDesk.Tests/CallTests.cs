@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using Garlavex.Relay;
 using NUnit.Framework;
 
 namespace Garlavex.Tests
@@ -9,25 +8,8 @@ namespace Garlavex.Tests
     /// Two windows of the program against one relay stand-in: the viewer calls the host.
     /// </summary>
     [TestFixture, Apartment(System.Threading.ApartmentState.STA)]
-    public class CallTests
+    public class CallTests : TwoWindows
     {
-        RelayServer relay;
-        SupportForm host, viewer;
-
-        [SetUp]
-        public void Open()
-        {
-            relay = new RelayServer(0);
-            host = Harness.Registered(relay);
-            viewer = Harness.Registered(relay);
-        }
-
-        [TearDown]
-        public void Close()
-        {
-            Harness.Exit(viewer); Harness.Exit(host); relay.Dispose();
-        }
-
         internal static void Dial(SupportForm from, SupportForm to, string password = null)
         {
             Harness.Get<TextBox>(from, "remoteID").Text = Harness.Get<TextBox>(to, "ownID").Text;

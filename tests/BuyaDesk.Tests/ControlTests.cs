@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using Garlavex.Relay;
 using NUnit.Framework;
 
 namespace Garlavex.Tests
@@ -13,25 +12,17 @@ namespace Garlavex.Tests
     /// stand-in, which records each injected input on standard error.
     /// </summary>
     [TestFixture, Apartment(System.Threading.ApartmentState.STA)]
-    public class ControlTests
+    public class ControlTests : TwoWindows
     {
-        RelayServer relay;
-        SupportForm host, viewer;
         RemoteScreen screen;
 
         [SetUp]
         public void Connect()
         {
-            relay = new RelayServer(0);
-            host = Harness.Registered(relay);
-            viewer = Harness.Registered(relay);
             CallTests.Connect(viewer, host, "full");
             screen = Harness.Get<RemoteScreen>(viewer, "screen");
             Assert.That(Harness.Until(() => (bool)Harness.Call(viewer, "CanSendInput")), Is.True, "the viewer got no control");
         }
-
-        [TearDown]
-        public void Close() { Harness.Exit(viewer); Harness.Exit(host); relay.Dispose(); }
 
         void Click(Point at, Point? to = null)
         {

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Web.Script.Serialization;
-using Garlavex.Relay;
 using NUnit.Framework;
 
 namespace Garlavex.Tests
@@ -15,23 +14,15 @@ namespace Garlavex.Tests
     /// whose page never started: it holds the packets a test puts in its queue and takes none.
     /// </summary>
     [TestFixture, Apartment(System.Threading.ApartmentState.STA)]
-    public class DirectTests
+    public class DirectTests : TwoWindows
     {
-        RelayServer relay;
-        SupportForm host, viewer;
 
         [SetUp]
         public void Connect()
         {
-            relay = new RelayServer(0);
-            host = Harness.Registered(relay);
-            viewer = Harness.Registered(relay);
             CallTests.Connect(viewer, host, "full");
             Assert.That(Harness.Until(() => Harness.Get<bool>(host, "CanOperateHostUi")), Is.True);
         }
-
-        [TearDown]
-        public void Close() { Harness.Exit(viewer); Harness.Exit(host); relay.Dispose(); }
 
         static BrowserPeer Peer(SupportForm form, params DirectPacket[] received)
         {

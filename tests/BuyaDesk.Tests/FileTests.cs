@@ -3,7 +3,6 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using Garlavex.Relay;
 using NUnit.Framework;
 
 namespace Garlavex.Tests
@@ -12,10 +11,8 @@ namespace Garlavex.Tests
     /// A file from the clipboard, offered by one side of a call and saved by the other.
     /// </summary>
     [TestFixture, Apartment(System.Threading.ApartmentState.STA)]
-    public class FileTests
+    public class FileTests : TwoWindows
     {
-        RelayServer relay;
-        SupportForm host, viewer;
         string folder;
 
         [SetUp]
@@ -23,15 +20,12 @@ namespace Garlavex.Tests
         {
             folder = Path.Combine(Path.GetTempPath(), "buyadesk-files-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            relay = new RelayServer(0);
-            host = Harness.Registered(relay);
-            viewer = Harness.Registered(relay);
             CallTests.Connect(viewer, host, "allow");
             Assert.That(Harness.Until(() => Harness.Get<Button>(host, "pasteFile").Visible && Harness.Get<Button>(viewer, "pasteFile").Visible), Is.True);
         }
 
         [TearDown]
-        public void Close() { Harness.Exit(viewer); Harness.Exit(host); relay.Dispose(); Directory.Delete(folder, true); }
+        public void RemoveFolder() { Directory.Delete(folder, true); }
 
         string MakeFile(string name, int size)
         {

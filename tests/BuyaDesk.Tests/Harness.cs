@@ -12,6 +12,21 @@ using Garlavex.Relay;
 
 namespace Garlavex.Tests
 {
+    /// <summary>
+    /// For each test: a relay stand-in and two registered windows, the host and the viewer.
+    /// </summary>
+    public abstract class TwoWindows
+    {
+        private protected RelayServer relay;
+        private protected SupportForm host, viewer;
+
+        [NUnit.Framework.SetUp]
+        public void OpenWindows() { relay = new RelayServer(0); host = Harness.Registered(relay); viewer = Harness.Registered(relay); }
+
+        [NUnit.Framework.TearDown]
+        public void CloseWindows() { Harness.Exit(viewer); Harness.Exit(host); relay.Dispose(); }
+    }
+
     static class Harness
     {
         const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;

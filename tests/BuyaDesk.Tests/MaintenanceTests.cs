@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using Garlavex.Relay;
 using NUnit.Framework;
 
 namespace Garlavex.Tests
@@ -16,25 +15,17 @@ namespace Garlavex.Tests
     /// account, and the viewer later asks for a call with it.
     /// </summary>
     [TestFixture, Apartment(System.Threading.ApartmentState.STA)]
-    public class MaintenanceTests
+    public class MaintenanceTests : TwoWindows
     {
         const string Secret = "gizli-parola";
-        RelayServer relay;
-        SupportForm host, viewer;
 
         [SetUp]
         public void Connect()
         {
-            relay = new RelayServer(0);
-            host = Harness.Registered(relay);
-            viewer = Harness.Registered(relay);
             AccountTests.SignUp(relay, viewer, "bakim@example.com");
             CallTests.Connect(viewer, host, "full");
             Assert.That(Harness.Until(() => Harness.Get<Button>(host, "maintenanceButton").Visible), Is.True, "no maintenance button for a signed-in viewer");
         }
-
-        [TearDown]
-        public void Close() { Harness.Exit(viewer); Harness.Exit(host); relay.Dispose(); }
 
         static string Notice(SupportForm form) { return Harness.Get<Label>(form, "accountNotice").Text; }
         static Dictionary<long, MaintenanceCredential> Grants(SupportForm form) { return Harness.Get<Dictionary<long, MaintenanceCredential>>(form, "maintenance"); }
