@@ -14,7 +14,7 @@ namespace Garlavex
         internal RSACng() : this(2048) { }
         internal RSACng(int keySize) { key = new RSACryptoServiceProvider(keySize); }
 
-        public override int KeySize { get { return key.KeySize; } set { key.KeySize = value; } }
+        public override int KeySize { get { return key.KeySize; } }
         public override RSAParameters ExportParameters(bool includePrivateParameters) { return key.ExportParameters(includePrivateParameters); }
         public override void ImportParameters(RSAParameters parameters) { key.ImportParameters(parameters); }
 
