@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build -nologo -v q tests/BuyaDesk.Tests/BuyaDesk.Tests.csproj
-runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/nunit.consolerunner/3.16.3" -name nunit3-console.exe | head -n 1)
+runner=$(dotnet msbuild -nologo tests/BuyaDesk.Tests/BuyaDesk.Tests.csproj -getProperty:PkgNUnit_ConsoleRunner)/tools/nunit3-console.exe
 status=0
 # The app's own files (recent list, remembered login, keys) go to a fresh folder for each run.
 export XDG_DATA_HOME=$(mktemp -d)
