@@ -355,7 +355,7 @@ namespace Garlavex {
                 if (!closing && !locked && ((pending != null && pending.Action == "close")
                         || events.Count > 0 && CanSendInput() && (!directActive || directPeer.Writable)
                         || pendingCapture != null && pendingCapture.IsCompleted && CanCaptureFrame()))
-                    BeginInvoke(new Action(KickPoll));
+                    BeginInvoke(new Func<Task>(Poll));
             }
         }
         /// <summary>
