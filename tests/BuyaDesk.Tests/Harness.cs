@@ -35,7 +35,8 @@ namespace Garlavex.Tests
 
         /// <summary>
         /// With network set, the RelayApi still talks to the stand-in but the form acts as it does
-        /// against the real relay: the local-test mode is off (remembered login, saved files).
+        /// against the real relay: the local-test mode is off (remembered login, saved files), all
+        /// but the update check.
         /// </summary>
         internal static SupportForm Open(RelayServer relay, bool network = false)
         {
@@ -43,6 +44,8 @@ namespace Garlavex.Tests
             var api = new RelayApi(new[] { "--local", Url(relay) });
             if (network) typeof(RelayApi).GetProperty("IsLocal", Members).SetValue(api, false);
             var form = new SupportForm(api);
+            // Off the local-test mode the form would also ask the update server, which is not here.
+            if (network) Set(form, "nextUpdateCheck", DateTime.MaxValue);
             form.Show();
             return form;
         }
