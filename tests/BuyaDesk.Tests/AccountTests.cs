@@ -12,20 +12,10 @@ namespace Garlavex.Tests
     /// device lists signed out and signed in.
     /// </summary>
     [TestFixture, Apartment(System.Threading.ApartmentState.STA)]
-    public class AccountTests
+    public class AccountTests : RelayFixture
     {
         internal const string Password = "Parola12";
-        RelayServer relay;
-        readonly List<SupportForm> forms = new List<SupportForm>();
-
-        [SetUp] public void StartRelay() { relay = new RelayServer(0); }
-
-        [TearDown]
-        public void Close() { foreach (var form in forms) Harness.Exit(form); forms.Clear(); relay.Dispose(); }
-
-        SupportForm Registered(bool network = false) { var form = Harness.Registered(relay, network); forms.Add(form); return form; }
         static string Account(SupportForm form) { return Harness.Get<string>(form, "accountDisplay"); }
-        static string Notice(SupportForm form) { return Harness.Get<Label>(form, "accountNotice").Text; }
 
         /// <summary>
         /// Answers the code prompt with the code the stand-in mailer sent, after a wrong one when
@@ -35,7 +25,7 @@ namespace Garlavex.Tests
         {
             Harness.Answer(title, dialog =>
             {
-                if (notices != null) notices.Add(Notice(form));
+                if (notices != null) notices.Add(Harness.Notice(form));
                 string code = Harness.StandIn(relay, "/stand-in/mail?to=" + email);
                 Harness.Get<TextBox>(dialog, "value").Text = wrongFirst ? (code[0] == '1' ? "2" : "1") + code.Substring(1) : code;
                 if (wrongFirst) dialog.FormClosed += delegate { AnswerCode(relay, form, title, email, false, notices); };
@@ -82,7 +72,7 @@ namespace Garlavex.Tests
             Assert.That(Harness.Until(() => Harness.Get<Button>(form, "signout").Enabled), Is.True);
             Harness.Get<Button>(form, "signout").PerformClick();
             Assert.That(Harness.Until(() => Account(form) == ""), Is.True);
-            Assert.That(Notice(form), Is.EqualTo("Hesaptan çıkıldı."));
+            Assert.That(Harness.Notice(form), Is.EqualTo("Hesaptan çıkıldı."));
             Assert.That(Harness.Get<Button>(form, "login").Visible, Is.True);
             Harness.Answer("BuyaDesk hesabı", dialog =>
             {
@@ -91,7 +81,7 @@ namespace Garlavex.Tests
             });
             Harness.Get<Button>(form, "login").PerformClick();
             Assert.That(Harness.Get<Button>(form, "login").Enabled, Is.False, "locked while the command runs");
-            Assert.That(Harness.Until(() => Notice(form) == "E-posta veya parola hatalı." && Harness.Get<Button>(form, "login").Enabled), Is.True, Notice(form));
+            Assert.That(Harness.Until(() => Harness.Notice(form) == "E-posta veya parola hatalı." && Harness.Get<Button>(form, "login").Enabled), Is.True, Harness.Notice(form));
         }
 
         [Test]
@@ -111,7 +101,7 @@ namespace Garlavex.Tests
             relay.Dispose();
             relay = new RelayServer(0);
             SupportForm third = Registered(true);
-            Assert.That(Harness.Until(() => Notice(third) == "Hatırlanan girişin süresi doldu. E-posta ve parolanızla tekrar giriş yapın."), Is.True, Notice(third));
+            Assert.That(Harness.Until(() => Harness.Notice(third) == "Hatırlanan girişin süresi doldu. E-posta ve parolanızla tekrar giriş yapın."), Is.True, Harness.Notice(third));
             Assert.That(File.Exists(remembered), Is.False);
             Assert.That(Account(third), Is.Empty);
         }

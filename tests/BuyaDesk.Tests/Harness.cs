@@ -13,18 +13,32 @@ using Garlavex.Relay;
 namespace Garlavex.Tests
 {
     /// <summary>
-    /// For each test: a relay stand-in and two registered windows, the host and the viewer.
+    /// For each test: a relay stand-in, and the windows that Registered opens on it, all closed
+    /// after the test.
     /// </summary>
-    public abstract class TwoWindows
+    public abstract class RelayFixture
     {
         private protected RelayServer relay;
+        readonly System.Collections.Generic.List<SupportForm> forms = new System.Collections.Generic.List<SupportForm>();
+
+        [NUnit.Framework.SetUp]
+        public void StartRelay() { relay = new RelayServer(0); }
+
+        [NUnit.Framework.TearDown]
+        public void CloseWindows() { foreach (var form in forms) Harness.Exit(form); forms.Clear(); relay.Dispose(); }
+
+        private protected SupportForm Registered(bool network = false) { var form = Harness.Registered(relay, network); forms.Add(form); return form; }
+    }
+
+    /// <summary>
+    /// Two registered windows for each test, the host and the viewer.
+    /// </summary>
+    public abstract class TwoWindows : RelayFixture
+    {
         private protected SupportForm host, viewer;
 
         [NUnit.Framework.SetUp]
-        public void OpenWindows() { relay = new RelayServer(0); host = Harness.Registered(relay); viewer = Harness.Registered(relay); }
-
-        [NUnit.Framework.TearDown]
-        public void CloseWindows() { Harness.Exit(viewer); Harness.Exit(host); relay.Dispose(); }
+        public void OpenWindows() { host = Registered(); viewer = Registered(); }
     }
 
     static class Harness
@@ -73,6 +87,8 @@ namespace Garlavex.Tests
             }
             return condition();
         }
+
+        internal static string Notice(SupportForm form) { return Get<Label>(form, "accountNotice").Text; }
 
         internal static void Assert(bool condition, string message) { if (!condition) throw new NUnit.Framework.AssertionException(message); }
 

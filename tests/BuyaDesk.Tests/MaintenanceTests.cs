@@ -27,7 +27,6 @@ namespace Garlavex.Tests
             Assert.That(Harness.Until(() => Harness.Get<Button>(host, "maintenanceButton").Visible), Is.True, "no maintenance button for a signed-in viewer");
         }
 
-        static string Notice(SupportForm form) { return Harness.Get<Label>(form, "accountNotice").Text; }
         static Dictionary<long, MaintenanceCredential> Grants(SupportForm form) { return Harness.Get<Dictionary<long, MaintenanceCredential>>(form, "maintenance"); }
 
         static void SetPassword(SupportForm host, string password)
@@ -59,7 +58,7 @@ namespace Garlavex.Tests
         public void ARightPasswordBecomesARequestForTheOwnerAndAWrongOneIsRefused()
         {
             SetPassword(host, Secret);
-            Assert.That(Harness.Until(() => Notice(host) == "Bakım izni kaydedildi. Her oturum için onay gerekir.", 60), Is.True, Notice(host));
+            Assert.That(Harness.Until(() => Harness.Notice(host) == "Bakım izni kaydedildi. Her oturum için onay gerekir.", 60), Is.True, Harness.Notice(host));
             Harness.Get<Button>(viewer, "stop").PerformClick();
             Assert.That(Harness.Until(() => !Harness.Get<bool>(viewer, "InCall") && !Harness.Get<bool>(host, "InCall")), Is.True);
             Assert.That(Harness.Get<ListView>(viewer, "authorized").Items.Count, Is.LessThanOrEqualTo(1));
@@ -70,7 +69,7 @@ namespace Garlavex.Tests
             Harness.Get<Button>(viewer, "stop").PerformClick();
             Assert.That(Harness.Until(() => !Harness.Get<bool>(viewer, "InCall") && !Harness.Get<bool>(host, "InCall")), Is.True);
             Request("yanlis-parola");
-            Assert.That(Harness.Until(() => Notice(viewer) == "Bakım parolası doğrulanamadı. Bağlantı açılmadı.", 60), Is.True, Notice(viewer));
+            Assert.That(Harness.Until(() => Harness.Notice(viewer) == "Bakım parolası doğrulanamadı. Bağlantı açılmadı.", 60), Is.True, Harness.Notice(viewer));
             Assert.That(Harness.Get<bool>(host, "InCall"), Is.False);
             Harness.Answer("Bakım parolası izinleri", dialog =>
             {
@@ -78,7 +77,7 @@ namespace Garlavex.Tests
                 Harness.Press(dialog, "İzni kaldır");
             });
             Harness.Get<Button>(host, "maintenanceManage").PerformClick();
-            Assert.That(Harness.Until(() => Grants(host).Count == 0 && Notice(host) == "Bakım izni kaldırıldı."), Is.True);
+            Assert.That(Harness.Until(() => Grants(host).Count == 0 && Harness.Notice(host) == "Bakım izni kaldırıldı."), Is.True);
             Assert.That(Harness.Until(() => Harness.Get<ListView>(viewer, "authorized").Items.Count == 0), Is.True, "the revoked device stays in the list");
         }
 
@@ -96,7 +95,7 @@ namespace Garlavex.Tests
             using (Failing(relay.Port, "Sunucu bakım iznini kaydedemedi."))
             {
                 SetPassword(host, Secret);
-                Assert.That(Harness.Until(() => Notice(host) == "Sunucu bakım iznini kaydedemedi." && Harness.Get<Command>(host, "pending") == null, 60), Is.True, Notice(host));
+                Assert.That(Harness.Until(() => Harness.Notice(host) == "Sunucu bakım iznini kaydedemedi." && Harness.Get<Command>(host, "pending") == null, 60), Is.True, Harness.Notice(host));
                 Assert.That(Grants(host), Is.Empty, "the grant is rolled back");
             }
         }

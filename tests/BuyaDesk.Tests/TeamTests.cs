@@ -11,20 +11,10 @@ namespace Garlavex.Tests
     /// own stand-in call sets.
     /// </summary>
     [TestFixture, Apartment(System.Threading.ApartmentState.STA)]
-    public class TeamTests
+    public class TeamTests : RelayFixture
     {
-        RelayServer relay;
-        readonly List<SupportForm> forms = new List<SupportForm>();
-
-        [SetUp] public void StartRelay() { relay = new RelayServer(0); }
-
-        [TearDown]
-        public void Close() { foreach (var form in forms) Harness.Exit(form); forms.Clear(); relay.Dispose(); }
-
-        SupportForm Registered() { var form = Harness.Registered(relay); forms.Add(form); return form; }
         static TeamInfo Team(SupportForm form) { return Harness.Get<TeamInfo>(form, "team"); }
         static Button TeamButton(SupportForm form) { return Harness.Get<Button>(form, "teamButton"); }
-        static string Notice(SupportForm form) { return Harness.Get<Label>(form, "accountNotice").Text; }
 
         static void InTeamDialog(string button, string inner, System.Action<Form> fill)
         {
@@ -53,14 +43,14 @@ namespace Garlavex.Tests
                 Harness.Press(dialog, "Oluştur");
             });
             TeamButton(owner).PerformClick();
-            Assert.That(Harness.Until(() => Notice(owner) == "Alt kullanıcı oluşturuldu ve ekibe eklendi."), Is.True, Notice(owner));
+            Assert.That(Harness.Until(() => Harness.Notice(owner) == "Alt kullanıcı oluşturuldu ve ekibe eklendi."), Is.True, Harness.Notice(owner));
             InTeamDialog("Mevcut kullanıcıyı ekle", "Mevcut kullanıcıyı ekle", dialog =>
             {
                 Harness.Get<TextBox>(dialog, "value").Text = "uye@example.com";
                 Harness.Press(dialog, "Ekle");
             });
             TeamButton(owner).PerformClick();
-            Assert.That(Harness.Until(() => Notice(owner) == "Mevcut kullanıcı ekibe eklendi."), Is.True, Notice(owner));
+            Assert.That(Harness.Until(() => Harness.Notice(owner) == "Mevcut kullanıcı ekibe eklendi."), Is.True, Harness.Notice(owner));
             Assert.That(Team(owner).Members.Select(member => member.ToString()), Is.EquivalentTo(new[] { "alt@example.com · Üye", "uye@example.com · Davet bekliyor" }));
             Assert.That(Harness.Until(() => TeamButton(invitee).Visible && TeamButton(invitee).Text == "Ekip daveti"), Is.True, "the invite did not arrive");
             Harness.Answer("Ekip daveti", dialog => dialog.DialogResult = DialogResult.Yes);

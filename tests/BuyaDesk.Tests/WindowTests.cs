@@ -12,15 +12,11 @@ namespace Garlavex.Tests
     /// The primary window's tray, single instance, session indicator and session switch.
     /// </summary>
     [TestFixture, Apartment(ApartmentState.STA)]
-    public class WindowTests
+    public class WindowTests : RelayFixture
     {
-        RelayServer relay;
         SupportForm host, viewer;
 
-        [SetUp] public void Open() { relay = new RelayServer(0); host = Harness.Registered(relay); }
-
-        [TearDown]
-        public void Close() { if (viewer != null) Harness.Exit(viewer); viewer = null; Harness.Exit(host); relay.Dispose(); }
+        [SetUp] public void Open() { host = Registered(); }
 
         static ToolStripItem TrayItem(SupportForm form, string text) { return Harness.Get<ContextMenuStrip>(form, "trayMenu").Items.Cast<ToolStripItem>().Single(item => item.Text == text); }
         static bool InCall(SupportForm form) { return Harness.Get<bool>(form, "InCall"); }
@@ -43,7 +39,7 @@ namespace Garlavex.Tests
         [Test]
         public void ClosingDuringACallEndsItFirstAndASessionLockEndsASharedDesktop()
         {
-            viewer = Harness.Registered(relay);
+            viewer = Registered();
             CallTests.Connect(viewer, host, "allow");
             Assert.That(Harness.Until(() => Harness.Get<Reply>(host, "current").State == "view"), Is.True);
             host.Close();
@@ -59,7 +55,7 @@ namespace Garlavex.Tests
         public void AutomaticMinimizeOnConnectShowsTheSessionIndicatorUnderControl()
         {
             ((ToolStripMenuItem)TrayItem(host, "Bağlantıda otomatik küçült")).Checked = true;
-            viewer = Harness.Registered(relay);
+            viewer = Registered();
             CallTests.Connect(viewer, host, "full");
             Assert.That(Harness.Until(() => host.WindowState == FormWindowState.Minimized), Is.True, "not minimised on connect");
             Assert.That(Harness.Until(() => Application.OpenForms.OfType<SessionIndicator>().Any()), Is.True, "no session indicator");
