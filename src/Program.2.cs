@@ -115,14 +115,14 @@ namespace Garlavex
     }
 
     /// <summary>
-    /// The tiles of one capture. Frame is the whole captured image, kept for TileCapture.Delivered
-    /// and never serialized.
+    /// The tiles of one capture. Pixels holds the whole captured frame, kept for
+    /// TileCapture.Delivered and never serialized.
     /// </summary>
     internal sealed class FrameBatch
     {
         internal int Width, Height;
         internal ScreenTile[] Tiles;
-        internal System.Drawing.Bitmap Frame;
+        internal int[] Pixels;
     }
 
     /// <summary>

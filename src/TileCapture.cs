@@ -41,9 +41,12 @@ namespace Garlavex
     {
         internal const int Cell = 256, MaxTiles = 40, MaxWidth = 1920, MaxHeight = 1080;
         static readonly long[] Quality = { 80, 65, 50, 35 };
+        static readonly ImageCodecInfo Jpeg = ImageCodecInfo.GetImageEncoders().First(codec => codec.FormatID == ImageFormat.Jpeg.Guid);
         readonly object gate = new object();
-        Bitmap basis;
-        int retry;
+        // The base as pixels of a basisWidth-wide frame; -1 marks a cell not yet delivered, since
+        // a captured pixel never has its top byte set.
+        int[] basis;
+        int basisWidth, basisHeight, retry;
 
         internal Task<FrameBatch> Capture(int level) { return Task.Run(() => Take(level)); }
 
@@ -57,46 +60,50 @@ namespace Garlavex
         {
             Rectangle screen = Screen.PrimaryScreen.Bounds;
             Size size = FrameSize(screen);
-            Bitmap frame = new Bitmap(size.Width, size.Height, PixelFormat.Format32bppRgb);
-            using (Graphics g = Graphics.FromImage(frame))
+            using (Bitmap frame = new Bitmap(size.Width, size.Height, PixelFormat.Format32bppRgb))
             {
-                if (size == screen.Size) g.CopyFromScreen(screen.Location, Point.Empty, size);
-                else using (Bitmap full = new Bitmap(screen.Width, screen.Height, PixelFormat.Format32bppRgb))
+                using (Graphics g = Graphics.FromImage(frame))
                 {
-                    using (Graphics raw = Graphics.FromImage(full)) raw.CopyFromScreen(screen.Location, Point.Empty, screen.Size);
-                    g.DrawImage(full, new Rectangle(Point.Empty, size));
-                }
-            }
-            int tries, limit;
-            lock (gate) { tries = retry; limit = Math.Max(1, MaxTiles >> tries); }
-            List<Rectangle> changed = ChangedCells(frame);
-            var encoder = ImageCodecInfo.GetImageEncoders().First(codec => codec.FormatID == ImageFormat.Jpeg.Guid);
-            var tiles = new List<ScreenTile>();
-            using (var parameters = new EncoderParameters(1))
-            {
-                parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, Quality[Math.Min(3, level + tries)]);
-                foreach (Rectangle cell in changed.Take(limit))
-                    using (Bitmap part = frame.Clone(cell, PixelFormat.Format24bppRgb))
-                    using (var buffer = new MemoryStream())
+                    if (size == screen.Size) g.CopyFromScreen(screen.Location, Point.Empty, size);
+                    else using (Bitmap full = new Bitmap(screen.Width, screen.Height, PixelFormat.Format32bppRgb))
                     {
-                        part.Save(buffer, encoder, parameters);
-                        tiles.Add(new ScreenTile { X = cell.X, Y = cell.Y, Data = Convert.ToBase64String(buffer.ToArray()) });
+                        using (Graphics raw = Graphics.FromImage(full)) raw.CopyFromScreen(screen.Location, Point.Empty, screen.Size);
+                        g.DrawImage(full, new Rectangle(Point.Empty, size));
                     }
+                }
+                int tries, limit;
+                lock (gate) { tries = retry; limit = Math.Max(1, MaxTiles >> tries); }
+                int[] pixels = Pixels(frame);
+                List<Rectangle> changed = ChangedCells(pixels, size);
+                var tiles = new List<ScreenTile>();
+                using (var parameters = new EncoderParameters(1))
+                {
+                    parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, Quality[Math.Min(3, level + tries)]);
+                    foreach (Rectangle cell in changed.Take(limit))
+                        using (Bitmap part = frame.Clone(cell, PixelFormat.Format24bppRgb))
+                        using (var buffer = new MemoryStream())
+                        {
+                            part.Save(buffer, Jpeg, parameters);
+                            tiles.Add(new ScreenTile { X = cell.X, Y = cell.Y, Data = Convert.ToBase64String(buffer.ToArray()) });
+                        }
+                }
+                return new FrameBatch { Width = size.Width, Height = size.Height, Tiles = tiles.ToArray(), Pixels = pixels };
             }
-            return new FrameBatch { Width = size.Width, Height = size.Height, Tiles = tiles.ToArray(), Frame = frame };
         }
 
-        List<Rectangle> ChangedCells(Bitmap frame)
+        List<Rectangle> ChangedCells(int[] now, Size size)
         {
             var cells = new List<Rectangle>();
-            int[] now = Pixels(frame), before;
-            lock (gate) before = basis != null && basis.Size == frame.Size ? Pixels(basis) : null;
-            for (int top = 0; top < frame.Height; top += Cell)
-                for (int left = 0; left < frame.Width; left += Cell)
-                {
-                    var cell = new Rectangle(left, top, Math.Min(Cell, frame.Width - left), Math.Min(Cell, frame.Height - top));
-                    if (before == null || !SameCell(now, before, frame.Width, cell)) cells.Add(cell);
-                }
+            lock (gate)
+            {
+                bool known = basis != null && basisWidth == size.Width && basisHeight == size.Height;
+                for (int top = 0; top < size.Height; top += Cell)
+                    for (int left = 0; left < size.Width; left += Cell)
+                    {
+                        var cell = new Rectangle(left, top, Math.Min(Cell, size.Width - left), Math.Min(Cell, size.Height - top));
+                        if (!known || !SameCell(now, basis, size.Width, cell)) cells.Add(cell);
+                    }
+            }
             return cells;
         }
 
@@ -124,24 +131,21 @@ namespace Garlavex
 
         /// <summary>
         /// The viewer now has the batch's tiles: they become the base. A frame of a new size starts
-        /// a new base, in which the cells not yet sent stay blank and so count as changed.
+        /// a new base, in which the cells not yet sent count as changed.
         /// </summary>
         internal void Delivered(FrameBatch batch)
         {
-            if (batch == null || batch.Frame == null) return;
+            if (batch == null || batch.Pixels == null) return;
             lock (gate)
             {
-                if (basis == null || basis.Width != batch.Width || basis.Height != batch.Height)
+                if (basis == null || basisWidth != batch.Width || basisHeight != batch.Height)
                 {
-                    if (basis != null) basis.Dispose();
-                    basis = new Bitmap(batch.Width, batch.Height, PixelFormat.Format32bppRgb);
+                    basis = Enumerable.Repeat(-1, batch.Width * batch.Height).ToArray();
+                    basisWidth = batch.Width; basisHeight = batch.Height;
                 }
-                using (Graphics g = Graphics.FromImage(basis))
-                    foreach (ScreenTile tile in batch.Tiles)
-                    {
-                        var cell = new Rectangle(tile.X, tile.Y, Math.Min(Cell, batch.Width - tile.X), Math.Min(Cell, batch.Height - tile.Y));
-                        g.DrawImage(batch.Frame, cell, cell, GraphicsUnit.Pixel);
-                    }
+                foreach (ScreenTile tile in batch.Tiles)
+                    for (int y = tile.Y; y < Math.Min(tile.Y + Cell, batch.Height); y++)
+                        Array.Copy(batch.Pixels, y * batch.Width + tile.X, basis, y * batch.Width + tile.X, Math.Min(Cell, batch.Width - tile.X));
                 retry = Math.Max(0, retry - 1);
             }
         }
