@@ -109,9 +109,7 @@ sealed partial class SupportForm : Form {
         bool callChanged = (endedCall ?? "") != (reply.CallID ?? "");
         bool wasActive = previous != null && !callChanged && (previous.State == "view" || previous.State == "control");
         if (callChanged) {
-            captureAllowed = inputAllowed = false; controlInputResult = InputResult.Accepted;
-            events.Clear(); pendingPointer = null; leftPress = null; sequence = 0;
-            ReplaceImage(null); ClearFile(); ResetDirectScreen(); ResetCapture();
+            ForgetCall();
             if (!string.IsNullOrEmpty(endedCall) && endedCall == closeToTrayCall) { closeToTrayCall = null; HideToTray(); }
         }
         if (!InCall || Incoming) captureAllowed = false;
@@ -133,12 +131,18 @@ sealed partial class SupportForm : Form {
     void ClearIdentity(string message) {
         Logout(current == null ? null : current.ID, token, slot);
         token = null; current = null; pending = null; generation++; locked = false;
+        CloseDirect(); directCall = null; ForgetCall();
+        ownID.Text = ownPassword.Text = "";
+        Render(message);
+    }
+
+    /// <summary>
+    /// What a call leaves behind: the rights, queued input, image, file and screen state.
+    /// </summary>
+    void ForgetCall() {
         captureAllowed = inputAllowed = false; controlInputResult = InputResult.Accepted;
         events.Clear(); pendingPointer = null; leftPress = null; sequence = 0;
-        CloseDirect(); directCall = null; ResetDirectScreen(); ResetCapture(); ClearFile();
-        if (IsDisposed) return;
-        ReplaceImage(null); ownID.Text = ownPassword.Text = "";
-        Render(message);
+        ReplaceImage(null); ClearFile(); ResetDirectScreen(); ResetCapture();
     }
 
     /// <summary>
@@ -152,13 +156,13 @@ sealed partial class SupportForm : Form {
                 instance.Dispose(); instance = null;
                 MessageBox.Show(this, refused, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 ExitApplication();
-                return Task.FromResult(0);
+                return Task.CompletedTask;
             }
             FormClosed += delegate { instance.Dispose(); };
         }
         pointerTimer.Start();
         StartPolling(this, EventArgs.Empty);
-        return Task.FromResult(0);
+        return Task.CompletedTask;
     }
 
     /// <summary>
