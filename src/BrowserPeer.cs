@@ -22,7 +22,8 @@ namespace Garlavex
 
         /// <summary>
         /// Shared by every peer in the process and created only once, so the first peer's folder
-        /// and profile are used by all later ones.
+        /// and profile are used by all later ones. A failed creation is tried again by the next
+        /// peer; the loader folder is set only the first time, since it stays set.
         /// </summary>
         private static Task<CoreWebView2Environment> environment;
         private readonly bool offerer;
@@ -58,10 +59,10 @@ namespace Garlavex
             EventHandler<CoreWebView2ProcessFailedEventArgs> failed;
             try
             {
-                if (environment == null)
+                if (environment == null || environment.IsFaulted)
                 {
                     folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvvaTra", "WebView");
-                    CoreWebView2Environment.SetLoaderDllFolderPath(DirectRuntime.PrepareLoader(folder));
+                    if (environment == null) CoreWebView2Environment.SetLoaderDllFolderPath(DirectRuntime.PrepareLoader(folder));
                     environment = CoreWebView2Environment.CreateAsync(null, Path.Combine(folder, "Profile"), null);
                 }
                 CoreWebView2Environment loaded = await environment;
