@@ -81,4 +81,5 @@ internal static class Desktop {
   return new Input{Type=Mouse,Data=new InputUnion{Mouse=new MouseInput{X=x,Y=y,Data=(uint)data,Flags=flags|Absolute|VirtualDesk|Move,Extra=Marker}}};
  }
 }
+enum InputResult { Accepted, CursorUnavailable, NoActiveWindow, HigherIntegrity, Rejected, Partial }
 }
