@@ -192,7 +192,7 @@ namespace Garlavex
       if(packet.FramePart==0){pendingScreenTiles.Clear();receiveWidth=packet.Width;receiveHeight=packet.Height;receiveFramePart=0;}
       // Parts must arrive consecutively with unchanged size, and the whole frame may hold at most
       // 40 tiles; false makes the caller close the route.
-      if(packet.FramePart!=receiveFramePart||packet.Width!=receiveWidth||packet.Height!=receiveHeight||pendingScreenTiles.Count+packet.Tiles.Length>40)return false;
+      if(packet.FramePart!=receiveFramePart||packet.Width!=receiveWidth||packet.Height!=receiveHeight||pendingScreenTiles.Count+packet.Tiles.Length>TileCapture.MaxTiles)return false;
       pendingScreenTiles.AddRange(packet.Tiles);
       if(packet.MoreTiles){receiveFramePart++;return true;}
       PaintTiles(new Reply{Width=receiveWidth,Height=receiveHeight,Tiles=pendingScreenTiles.ToArray()});
@@ -208,7 +208,7 @@ namespace Garlavex
         {
           // The screen side accepts only tile packets of 1..1920 by 1..1080 with at most 40
           // non-null tiles.
-          if(packet==null||packet.Inputs!=null||packet.Tiles==null||packet.Width<1||packet.Width>1920||packet.Height<1||packet.Height>1080||packet.Tiles.Length>40||Array.Exists(packet.Tiles,tile=>tile==null)){directFailure="Doğrudan ekran paketi beklenen biçimde veya sınırda değildi.";CloseDirect();break;}
+          if(packet==null||packet.Inputs!=null||packet.Tiles==null||packet.Width<1||packet.Width>TileCapture.MaxWidth||packet.Height<1||packet.Height>TileCapture.MaxHeight||packet.Tiles.Length>TileCapture.MaxTiles||Array.Exists(packet.Tiles,tile=>tile==null)){directFailure="Doğrudan ekran paketi beklenen biçimde veya sınırda değildi.";CloseDirect();break;}
           // A lone empty packet (part 0, no more tiles) is accepted without effect; any other
           // empty part is an error.
           if((packet.Tiles.Length!=0||packet.MoreTiles||packet.FramePart!=0)&&(packet.Tiles.Length==0||!AddDirectScreenPart(packet))){directFailure="Doğrudan ekran parçalarının sırası veya boyutu geçersiz.";CloseDirect();break;}

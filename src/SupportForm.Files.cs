@@ -85,8 +85,8 @@ namespace Garlavex {
                     FileMessage("Dosya Gezgini’nden tek bir dosya kopyalayın."); return;
                 }
                 FileInfo info = new FileInfo(paths[0]);
-                // 10485760 bytes is 10 MiB. The name limit counts UTF-8 bytes, not characters.
-                if (info.Length > 10485760L || Encoding.UTF8.GetByteCount(info.Name) > 200) {
+                // MaxFileBytes is 10 MiB. The name limit counts UTF-8 bytes, not characters.
+                if (info.Length > MaxFileBytes || Encoding.UTF8.GetByteCount(info.Name) > 200) {
                     FileMessage("Dosya en fazla 10 MB olmalı ve adı 200 baytı geçmemeli."); return;
                 }
                 string call = current.CallID;
@@ -100,7 +100,7 @@ namespace Garlavex {
                 // The file is reopened with FileShare.Read, which blocks writers while it is sent.
                 // Its length is checked again because it may have grown since the FileInfo check.
                 sending = new FileStream(info.FullName, FileMode.Open, FileAccess.Read, FileShare.Read);
-                if (sending.Length > 10485760L) { EndFileStreams(); FileMessage("Dosya en fazla 10 MB olmalı."); return; }
+                if (sending.Length > MaxFileBytes) { EndFileStreams(); FileMessage("Dosya en fazla 10 MB olmalı."); return; }
                 QueueFileAction("offerFile", new FilePacket { Name = info.Name, Size = sending.Length });
             } catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is System.Runtime.InteropServices.ExternalException) {
                 EndFileStreams(); FileMessage("Panodaki dosya okunamadı."); }

@@ -32,7 +32,7 @@ namespace Garlavex {
             // an hour out.
             nextUpdateCheck = DateTime.UtcNow.AddMinutes(5);
             try { using (var client = UpdateClient())
-                { using (var request = new HttpRequestMessage(HttpMethod.Get, "https://updates.example/downloads/latest.json")) {
+                { using (var request = new HttpRequestMessage(HttpMethod.Get, UpdateRoot + "latest.json")) {
                     client.MaxResponseContentBufferSize = 4096;
                     request.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true };
                     using (var response = await client.SendAsync(request)) {
