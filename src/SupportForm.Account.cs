@@ -15,7 +15,7 @@ namespace Garlavex {
         private async void OnManageTeam() {
             await ManageTeam();
         }
-        private async void OnPoll() {
+        private async void OnPollContacts() {
             await PollContacts();
         }
         private async void OnEditMaintenance() {
@@ -23,7 +23,7 @@ namespace Garlavex {
         }
         private async Task ManageTeam() {
             TeamInfo team = this.team;
-            string generation = token;
+            string expectedToken = token;
 
             string action, username = null, displayName = null, password = null;
             if (team == null || String.IsNullOrEmpty(accountDisplay) || InCall) return;
@@ -51,7 +51,7 @@ namespace Garlavex {
             }
             // The dialog is modal, so the account may have signed out, changed session or joined a
             // call while it was open. Recheck before sending.
-            if (generation != token || InCall || String.IsNullOrEmpty(accountDisplay)) return;
+            if (expectedToken != token || InCall || String.IsNullOrEmpty(accountDisplay)) return;
             await AccountContacts(action, null, null, username, displayName, password);
         }
         private async Task RenameSaved() {
@@ -176,14 +176,14 @@ namespace Garlavex {
             String displayName = null, String newPassword = null) {
             if (current == null || token == null) return;
             string identity = accountDisplay;
-            string generation = token;
+            string expectedToken = token;
             // Each request takes a rising sequence number. A reply is applied only if no later
             // request's reply has been applied, so a slow older reply cannot overwrite newer
             // lists.
-            long sequence = ++contactRequest;
+            long requestNumber = ++contactRequest;
             try {
                 Reply reply = await api.Call(new {
-                    action, device = current.ID, token = generation,
+                    action, device = current.ID, token = expectedToken,
                     slot, id, alias, username, displayName, newPassword });
                 // A team-creation reply without contacts is treated as a server that lacks the
                 // feature. The InvalidOperationException text is shown to the user as it is.
@@ -194,9 +194,9 @@ namespace Garlavex {
                 }
                 // Drop the reply if the form is closing, the session token or account changed
                 // while awaiting, or the server sent no contact list.
-                if (!closing && generation == token && identity == accountDisplay &&
-                    reply.Contacts != null && sequence >= contactApplied) {
-                    contactApplied = sequence;
+                if (!closing && expectedToken == token && identity == accountDisplay &&
+                    reply.Contacts != null && requestNumber >= contactApplied) {
+                    contactApplied = requestNumber;
                     accountContacts = reply.Contacts;
                     authorizedContacts = reply.Authorized ?? new Contact[0];
                     team = reply.Team;
@@ -210,7 +210,7 @@ namespace Garlavex {
                 }
             } catch (Exception ex) {
                 // Failed background "contacts" polls stay silent. Only user actions report errors.
-                if (!closing && action != "contacts" && generation == token) {
+                if (!closing && action != "contacts" && expectedToken == token) {
                     String message = ex is InvalidOperationException
                         ? ex.Message : "Cihaz listesine ulaşılamadı.";
                     SetAccountNotice(message, true);

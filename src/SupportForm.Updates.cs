@@ -97,11 +97,11 @@ namespace Garlavex {
         async Task OpenConnectionAsync() {
             if (closing || locked || openingConnection || current == null || token == null ||
                 (InCall && current.IsHost) || additionalWindows.Count + 1 >= ConnectionWindowLimit()) return;
-            string tokenSnapshot = token, callSnapshot = current.ID;
+            string tokenSnapshot = token, accountSnapshot = current.ID;
             openingConnection = true; RefreshConnectionButtons();
             Reply reply = null;
             try {
-                reply = await api.Call(new { action = "openSlot", call = callSnapshot, token = tokenSnapshot });
+                reply = await api.Call(new { action = "openSlot", call = accountSnapshot, token = tokenSnapshot });
                 // This message is shown as is by the catch below; other failures get the generic
                 // text.
                 if (string.IsNullOrEmpty(reply.Slot)) throw new InvalidOperationException("Yeni bağlantı için Linux sunucusunu güncelleyin.");
@@ -113,7 +113,7 @@ namespace Garlavex {
                 // Clearing reply hands the slot to the new window; any earlier return or exception
                 // leaves it set, so the finally block logs the opened slot out.
                 additionalWindows.Add(window); window.Show(); reply = null;
-            } catch (Exception ex) { if (!closing) Render(ex is InvalidOperationException ? ex.Message : "Yeni bağlantı penceresi açılamadı."); } finally { if (reply != null && !string.IsNullOrEmpty(reply.Slot)) Logout(callSnapshot, tokenSnapshot, reply.Slot); openingConnection = false; if (!closing) RefreshConnectionButtons(); }
+            } catch (Exception ex) { if (!closing) Render(ex is InvalidOperationException ? ex.Message : "Yeni bağlantı penceresi açılamadı."); } finally { if (reply != null && !string.IsNullOrEmpty(reply.Slot)) Logout(accountSnapshot, tokenSnapshot, reply.Slot); openingConnection = false; if (!closing) RefreshConnectionButtons(); }
         }
     }
 }
