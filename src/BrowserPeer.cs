@@ -55,13 +55,11 @@ namespace Garlavex
 
         private async void Initialize(IntPtr parent)
         {
-            string folder;
-            EventHandler<CoreWebView2ProcessFailedEventArgs> failed;
             try
             {
                 if (environment == null || environment.IsFaulted)
                 {
-                    folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvvaTra", "WebView");
+                    string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvvaTra", "WebView");
                     if (environment == null) CoreWebView2Environment.SetLoaderDllFolderPath(DirectRuntime.PrepareLoader(folder));
                     environment = CoreWebView2Environment.CreateAsync(null, Path.Combine(folder, "Profile"), null);
                 }
@@ -89,8 +87,7 @@ namespace Garlavex
                 // Popups are marked handled so no new window opens.
                 view.NewWindowRequested += delegate(object s, CoreWebView2NewWindowRequestedEventArgs e) { e.Handled = true; };
                 view.PermissionRequested += delegate(object s, CoreWebView2PermissionRequestedEventArgs e) { e.State = CoreWebView2PermissionState.Deny; };
-                failed = delegate { Fail("WebView2 işlemi kapandı"); };
-                view.ProcessFailed += failed;
+                view.ProcessFailed += delegate { Fail("WebView2 işlemi kapandı"); };
                 view.WebMessageReceived += ReceiveMessage;
                 using (Stream page = typeof(BrowserPeer).Assembly.GetManifestResourceStream("Garlavex.PeerPage"))
                 using (StreamReader reader = new StreamReader(page, Encoding.UTF8))

@@ -177,8 +177,7 @@ namespace Garlavex
       if(count==0){directFailure="Doğrudan ekran parçası paket sınırını aştı.";CloseDirect();return;}
       ScreenTile[] part=new ScreenTile[count];Array.Copy(tiles,sendTileOffset,part,0,count);
       sendTileOffset+=count;bool more=sendTileOffset<tiles.Length;
-      BrowserPeer peer=directPeer;
-      if(!peer.Send(new DirectPacket{Width=directFrame.Width,Height=directFrame.Height,Tiles=part,FramePart=sendFramePart++,MoreTiles=more}))
+      if(!directPeer.Send(new DirectPacket{Width=directFrame.Width,Height=directFrame.Height,Tiles=part,FramePart=sendFramePart++,MoreTiles=more}))
       {
         CloseDirect();return;
       }

@@ -598,8 +598,7 @@ namespace Garlavex
             {
                 // This is async void, so every exception is caught here and shown as a notice
                 // instead of escaping.
-                await AccountContacts(slot == null ? "record" : "record",
-                    id, null);
+                await AccountContacts("record", id, null);
                 await RefreshContacts();
             }
             catch (Exception error)
@@ -611,7 +610,7 @@ namespace Garlavex
         async System.Threading.Tasks.Task RefreshContacts()
         {
             if (string.IsNullOrEmpty(accountDisplay)) return;
-            await AccountContacts(slot == null ? "list" : "list", null, null);
+            await AccountContacts("list", null, null);
             ShowContacts();
         }
     }

@@ -81,11 +81,9 @@ namespace Garlavex {
                     pendingPointer = null;
                 }
                 if (direct && inputs.Length > 0) {
-                    BrowserPeer peer = directPeer;
-                    DirectPacket packet = new DirectPacket { Inputs = inputs };
                     // The inputs were already removed from the queue, so a failed direct send
                     // loses them.
-                    if (!peer.Send(packet)) CloseDirect();
+                    if (!directPeer.Send(new DirectPacket { Inputs = inputs })) CloseDirect();
                 }
                 bool maintenanceInvite = action != null && action.Action == "maintenanceInvite";
                 bool maintenancePublish = action != null && action.Action == "maintenancePublish";

@@ -54,9 +54,9 @@ namespace Garlavex {
             // failure is reassigned before each stage, so the catch reports the stage that threw;
             // keep decides whether finally deletes the download.
             string folder = null, package = null; bool keep = false; string failure = "Güncelleme klasörü oluşturulamadı.";
-            try { string staging = DataPath;
+            try {
                 // Each attempt gets its own folder, so separate attempts never share files.
-                folder = Path.Combine(staging, "updates", Guid.NewGuid().ToString("N")); Directory.CreateDirectory(folder);
+                folder = Path.Combine(DataPath, "updates", Guid.NewGuid().ToString("N")); Directory.CreateDirectory(folder);
                 package = Path.Combine(folder, manifest.FileName);
                 using (var client = UpdateClient())
                 { using (var request = new HttpRequestMessage(HttpMethod.Get, UpdateRoot + Uri.EscapeDataString(manifest.FileName) + "?sha256=" + manifest.Sha256)) {

@@ -23,7 +23,7 @@ namespace Garlavex {
             };
             Font brandFont = new Font(Font, FontStyle.Bold);
             Label brand = new Label { Text = "GARLAVEX", Dock = DockStyle.Right, TextAlign = ContentAlignment.MiddleRight };
-            Size brandSize = TextRenderer.MeasureText("GARLAVEX", brandFont); brand.Width = brandSize.Width + 12; brand.ForeColor = Color.FromArgb(8, 58, 102); brand.Font = brandFont;
+            brand.Width = TextRenderer.MeasureText("GARLAVEX", brandFont).Width + 12; brand.ForeColor = Color.FromArgb(8, 58, 102); brand.Font = brandFont;
             // The bold font is created here, so it is released together with the bar.
             bar.Disposed += delegate { brandFont.Dispose(); };
             updateButton.Visible = false; showUpdateFile.Visible = false;
