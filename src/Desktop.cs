@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -46,7 +47,7 @@ internal static class Desktop {
   Input[] sequence;Point point,end;
   if(input.Kind=="key"){
    if(GetForegroundWindow()==IntPtr.Zero)return InputResult.NoActiveWindow;
-   var keys=new System.Collections.Generic.List<Input>();var modifiers=new System.Collections.Generic.List<ushort>();
+   var keys=new List<Input>();var modifiers=new List<ushort>();
    if(input.Ctrl)modifiers.Add(0x11);if(input.Alt)modifiers.Add(0x12);if(input.Shift)modifiers.Add(0x10);
    foreach(ushort key in modifiers)keys.Add(Key(key,0));
    keys.Add(Key((ushort)input.Key,0));keys.Add(Key((ushort)input.Key,KeyUp));

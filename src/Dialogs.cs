@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
 
@@ -60,7 +61,7 @@ namespace Garlavex {
     /// doesn't reveal the first mismatch.
     /// </summary>
     sealed class MaintenanceCredential{ public long AccountId{get;set;} public string Username{get;set;} public string Salt{get;set;} public string Hash{get;set;} const int Iterations=600000; internal static MaintenanceCredential Create(long accountId,string name,string password){byte[] salt=new byte[16];using(
- System.Security.Cryptography.RandomNumberGenerator rng=System.Security.Cryptography.RandomNumberGenerator.Create())rng.GetBytes(salt);using(System.Security.Cryptography.Rfc2898DeriveBytes bytes=new System.Security.Cryptography.Rfc2898DeriveBytes(password,salt,Iterations,System.Security.Cryptography.HashAlgorithmName.SHA256))return new MaintenanceCredential{AccountId=accountId,Username=name,Salt=Convert.ToBase64String(salt),Hash=Convert.ToBase64String(bytes.GetBytes(32))};}internal bool Matches(string password){byte[] salt=Convert.FromBase64String(Salt),hash=Convert.FromBase64String(Hash);if(salt.Length!=16||hash.Length!=32)return false;using(System.Security.Cryptography.Rfc2898DeriveBytes bytes=new System.Security.Cryptography.Rfc2898DeriveBytes(password,salt,Iterations,System.Security.Cryptography.HashAlgorithmName.SHA256)){byte[] actual=bytes.GetBytes(hash.Length);int differences=0;for(int i=0;i<hash.Length;i++)differences|=hash[i]^actual[i];return differences==0;}}public override string ToString(){return Username;}}
+ RandomNumberGenerator rng=RandomNumberGenerator.Create())rng.GetBytes(salt);using(Rfc2898DeriveBytes bytes=new Rfc2898DeriveBytes(password,salt,Iterations,HashAlgorithmName.SHA256))return new MaintenanceCredential{AccountId=accountId,Username=name,Salt=Convert.ToBase64String(salt),Hash=Convert.ToBase64String(bytes.GetBytes(32))};}internal bool Matches(string password){byte[] salt=Convert.FromBase64String(Salt),hash=Convert.FromBase64String(Hash);if(salt.Length!=16||hash.Length!=32)return false;using(Rfc2898DeriveBytes bytes=new Rfc2898DeriveBytes(password,salt,Iterations,HashAlgorithmName.SHA256)){byte[] actual=bytes.GetBytes(hash.Length);int differences=0;for(int i=0;i<hash.Length;i++)differences|=hash[i]^actual[i];return differences==0;}}public override string ToString(){return Username;}}
     sealed class MaintenancePasswordDialog:Form{internal string Password{get{return password.Text;}}
 /// <summary>
 /// Send has no DialogResult, so Enter runs the checks before closing. Both modes cap the password

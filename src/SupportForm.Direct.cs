@@ -282,7 +282,7 @@ namespace Garlavex
       {
         directReport="WebView2 işlemi başlatılamadı.";
       }
-      catch(System.TypeLoadException)
+      catch(TypeLoadException)
       {
         directReport="WebView2 bileşeni yüklenemedi.";
       }

@@ -64,7 +64,7 @@ namespace Garlavex {
             // key is still processed normally.
             if (keys == (Keys.V | Keys.Control) && InCall && current.State != "request") {
                 try { if (Clipboard.ContainsFileDropList()) { ShareClipboardFile(); return true; } }
-                catch (System.Runtime.InteropServices.ExternalException) {}
+                catch (ExternalException) {}
             }
             return base.ProcessCmdKey(ref message, keys);
         }
@@ -102,7 +102,7 @@ namespace Garlavex {
                 sending = new FileStream(info.FullName, FileMode.Open, FileAccess.Read, FileShare.Read);
                 if (sending.Length > MaxFileBytes) { EndFileStreams(); FileMessage("Dosya en fazla 10 MB olmalı."); return; }
                 QueueFileAction("offerFile", new FilePacket { Name = info.Name, Size = sending.Length });
-            } catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is System.Runtime.InteropServices.ExternalException) {
+            } catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ExternalException) {
                 EndFileStreams(); FileMessage("Panodaki dosya okunamadı."); }
             finally { if (!hostInput) pauseRemoteInput = wasPaused; fileDialogOpen = false; }
         }

@@ -18,8 +18,8 @@ namespace Garlavex {
             website.LinkClicked += delegate {
                 // UseShellExecute hands the address to the default browser. The returned process
                 // is disposed at once.
-                try { System.Diagnostics.ProcessStartInfo open = new System.Diagnostics.ProcessStartInfo("https://desk.garlavex.com"); open.UseShellExecute = true; using (Process.Start(open)) {} }
-                catch (System.ComponentModel.Win32Exception) { SetUpdateStatus("Web adresi açılamadı."); }
+                try { using (Process.Start(new ProcessStartInfo("https://desk.garlavex.com") { UseShellExecute = true })) {} }
+                catch (Win32Exception) { SetUpdateStatus("Web adresi açılamadı."); }
             };
             Font brandFont = new Font(Font, FontStyle.Bold);
             Label brand = new Label { Text = "GARLAVEX", Dock = DockStyle.Right, TextAlign = ContentAlignment.MiddleRight };

@@ -120,7 +120,7 @@ sealed partial class SupportForm : Form {
         // WM_NCHITTEST takes screen coordinates packed as low word X and high word Y. The ushort
         // casts keep negative coordinates on monitors left of or above the primary to 16 bits, so
         // they do not spill into the Y half.
-        int lParam = (int)(ushort)point.X | ((int)(ushort)point.Y << 16);
+        int lParam = (ushort)point.X | ((ushort)point.Y << 16);
         int hit = SendMessage(Handle, 0x84, IntPtr.Zero, new IntPtr(lParam)).ToInt32();
         if (input.Kind == "drag") {
             // Only a drag that starts on the caption (HTCAPTION, 2) of a normal-state window moves
@@ -139,7 +139,7 @@ sealed partial class SupportForm : Form {
         // Standard hit-test codes: 8 is the minimize box, 9 the maximize box and 20 the close box.
         // A double-click on the caption toggles maximize, as a local double-click would.
         if (hit == 8 && input.Kind == "left") WindowState = FormWindowState.Minimized;
-        else if (((hit == 9 && input.Kind == "left") || (hit == 2 && input.Kind == "double")))
+        else if ((hit == 9 && input.Kind == "left") || (hit == 2 && input.Kind == "double"))
             WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized;
         else if (hit == 20 && input.Kind == "left") Close();
         else return false;

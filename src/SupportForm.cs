@@ -123,13 +123,13 @@ namespace Garlavex {
   screen.KeyDown+=delegate(object s,KeyEventArgs e){if(!CanSendInput())return;if(e.KeyCode!=Keys.ControlKey&&e.KeyCode!=Keys.ShiftKey&&e.KeyCode!=Keys.Menu)Enqueue(new InputEvent{Kind="key",Key=e.KeyValue,Ctrl=e.Control,Alt=e.Alt,Shift=e.Shift});e.Handled=e.SuppressKeyPress=true;};
   timer.Tick+=TimerTick;
   Shown+=async delegate{await Initialize();};
-  if(slot==null)Microsoft.Win32.SystemEvents.SessionSwitch+=SessionSwitched;
+  if(slot==null)SystemEvents.SessionSwitch+=SessionSwitched;
   // A user close on the primary window never exits the app; it is cancelled unless the tray
   // "Çıkış" item set exitRequested. During a call the call is recorded in closeToTrayCall and
   // ended with a "close" action; otherwise the window only hides to the tray.
   // SystemEvents.SessionSwitch is a static event and would keep this form alive if it were not
   // unsubscribed here.
-  FormClosing+=delegate(object s,FormClosingEventArgs e){if(slot==null&&e.CloseReason==CloseReason.UserClosing&&!exitRequested){e.Cancel=true;if(InCall){closeToTrayCall=current.CallID;QueueAction("close");}else{HideToTray();}return;}closing=true;timer.Stop();if(slot==null)Microsoft.Win32.SystemEvents.SessionSwitch-=SessionSwitched;if(trayNotice!=null)trayNotice.Close();CloseDesktopCompanion();ClearIdentity("Uygulama kapatılıyor.");};
+  FormClosing+=delegate(object s,FormClosingEventArgs e){if(slot==null&&e.CloseReason==CloseReason.UserClosing&&!exitRequested){e.Cancel=true;if(InCall){closeToTrayCall=current.CallID;QueueAction("close");}else{HideToTray();}return;}closing=true;timer.Stop();if(slot==null)SystemEvents.SessionSwitch-=SessionSwitched;if(trayNotice!=null)trayNotice.Close();CloseDesktopCompanion();ClearIdentity("Uygulama kapatılıyor.");};
   // Minimizing is handled after the current message through BeginInvoke, and the state is checked
   // again so that a quick restore cancels it. An active view or control session keeps the window
   // minimized next to the desktop companion; any other state hides to the tray. Any resize that is
