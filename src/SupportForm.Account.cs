@@ -135,7 +135,7 @@ namespace Garlavex {
                     (hostUi && !CanOperateHostUi)) return;
                 // At most 32 peers are kept. Replacing an existing peer's entry is still allowed
                 // at the limit.
-                if (!(maintenance.ContainsKey(accountId)) &&
+                if (!maintenance.ContainsKey(accountId) &&
                     maintenance.Count >= 32) {
                     Render("Bakım izni sınırına ulaşıldı."); return;
                 }

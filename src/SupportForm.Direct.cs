@@ -94,12 +94,12 @@ namespace Garlavex
       // The field is cleared before Dispose so that callbacks comparing directPeer with their
       // captured peer ignore this one; the report is built first because it reads the peer's
       // state.
-      BrowserPeer closing=directPeer;
+      BrowserPeer peer=directPeer;
       directApprovalUntil=0;
       directPeer=null;
-      if(closing!=null)
+      if(peer!=null)
       {
-        directReport=DescribePeer(closing,current);closing.Dispose();
+        directReport=DescribePeer(peer,current);peer.Dispose();
       }
       SetDirectRoute(false);
     }
@@ -131,7 +131,7 @@ namespace Garlavex
         if(current.IsHost){if(!CanOperateHostUi||pauseRemoteInput){ReadDirectInputs(null);return;}}
         if(!DirectApprovalCurrent||pending!=null)return;
         if(current.IsHost)ApplyRemoteInputs(ReadDirectInputs(null));
-        else{bool first=(screen.Image==null);ReadDirectScreen();if(first&&screen.Image!=null)Render(null);}
+        else{bool first=screen.Image==null;ReadDirectScreen();if(first&&screen.Image!=null)Render(null);}
       }));
     }
 
