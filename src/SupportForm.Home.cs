@@ -613,5 +613,35 @@ namespace Garlavex
             await AccountContacts("list", null, null);
             ShowContacts();
         }
+
+        void RenderHome() {
+            // The call screen appears only once the call has moved past the "request" state.
+            bool callScreen = InCall && current.State != "request";
+            bool signedIn = !String.IsNullOrEmpty(accountDisplay);
+            home.Visible = !callScreen; screenViewport.Visible = callScreen;
+            login.Visible = signup.Visible = slot == null && !InCall && !signedIn;
+            accountName.Visible = signout.Visible = slot == null && !InCall && signedIn;
+            // Account buttons are disabled while a command is pending.
+            login.Enabled = signup.Enabled = signout.Enabled = current != null && pending == null;
+            string display = current == null || String.IsNullOrEmpty(current.DisplayName) ? accountDisplay : current.DisplayName;
+            accountName.Text = ShortAccount(display);
+            // A team plan, when present, takes precedence over the account's own plan.
+            string plan = team != null && !String.IsNullOrEmpty(team.Plan) ? team.Plan : (current == null ? null : current.Plan);
+            // Any plan other than pro1, pro2 or pro3, including none, shows as "Normal".
+            string planName = plan == "pro1" ? "Pro 1" : (plan == "pro2" ? "Pro 2" : (plan == "pro3" ? "Pro 3" : "Normal"));
+            accountState.Text = signedIn ? "Hesap açık · " + display : "Misafir";
+            packageBadge.Text = "Paket: " + planName; packageBadge.Visible = !InCall;
+            // The team button appears only for a team with capacity, members or an owner.
+            teamButton.Visible = slot == null && !InCall && signedIn && team != null && (team.Capacity > 0 || (team.Members != null && team.Members.Length > 0) || !String.IsNullOrEmpty(team.Owner));
+            teamButton.Text = team != null && !String.IsNullOrEmpty(team.Owner) ? (team.Accepted ? "BT ekibim" : "Ekip daveti") : (team != null && team.Capacity > 0 ? "Alt kullanıcı ekle" : "Alt kullanıcılar");
+            tooltip.SetToolTip(accountName, signedIn ? accountDisplay : "");
+            RenderMaintenance(!InCall && current != null, callScreen);
+            UpdateContactSelection();
+        }
+        /// <summary>
+        /// Names longer than 14 characters become 12 characters plus an ellipsis. For example, a
+        /// 16-character name shows its first 12 characters and "…".
+        /// </summary>
+        static string ShortAccount(string name) { return name.Length <= 14 ? name : name.Substring(0, 12) + "…"; }
     }
 }

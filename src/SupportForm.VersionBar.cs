@@ -57,6 +57,5 @@ namespace Garlavex {
                 }
             }
         }
-        string RememberedLoginPath { get { return Path.Combine(DataPath, "remembered-login.dat"); } }
     }
 }

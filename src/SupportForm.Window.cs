@@ -15,6 +15,7 @@ namespace Garlavex {
 sealed partial class SupportForm : Form {
     private static readonly string DataPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Garlavex", "UzaktanDestek");
+    string RememberedLoginPath { get { return Path.Combine(DataPath, "remembered-login.dat"); } }
 
     RememberedLogin ReadRememberedLogin() {
         if (api.IsLocal) return null;
